@@ -1,8 +1,6 @@
 using System;
 using System.Globalization;
 
-using Meldator.NeoRetroBox;
-using Meldator.NeoRetroBox.Hookshot;
 using UnityEngine;
 
 namespace Meldator.NeoRetroBox.Hookshot.Example {
