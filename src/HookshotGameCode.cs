@@ -1321,10 +1321,9 @@ namespace Meldator.NeoRetroBox.Hookshot {
             FishType fishType = currentLevel.fishTypes.GetRandom();
 
             bool fromRightSide = UnityEngine.Random.value > .5f;
-            // On a 16-tile map a fish enters at x 144 heading left, or at x -2 heading right. It
-            // escapes after passing -24 or 152, so a fish from the right crosses 168 px and one
-            // from the left crosses 154 px.
-            int x = fromRightSide ? (currentLevel.width + 2) * 8 : -2;
+            // On a 16-tile map a fish enters at x 144 heading left, or at x -16 heading right. It
+            // escapes after passing -24 or 152, so a fish from either side crosses 168 px.
+            int x = fromRightSide ? (currentLevel.width + 2) * 8 : -2 * 8;
             // The maximum is excluded, so y ranges from 32 to 111 on a 16-tile map.
             int y = UnityEngine.Random.Range(4 * 8, (currentLevel.height - 2) * 8);
             int xMoveDir = fromRightSide ? -1 : 1;
@@ -1346,12 +1345,6 @@ namespace Meldator.NeoRetroBox.Hookshot {
             int y = UnityEngine.Random.Range(6 * 8, (currentLevel.height - 2) * 8);
             int xMoveDir = fromRightSide ? -1 : 1;
             int yMoveDir = UnityEngine.Random.value > .5f ? -1 : 1;
-
-            // These lines overwrite the side spawn point computed above, so every enemy starts at
-            // the screen centre. Only xMoveDir and yMoveDir keep the random side and vertical
-            // rolls.
-            x = gameContent.resolutionWidth / 2;
-            y = gameContent.resolutionHeight / 2;
 
             var enemy = CreateEnemy(enemyType);
 
@@ -1684,6 +1677,7 @@ namespace Meldator.NeoRetroBox.Hookshot {
                 score += fishPoints[hookedFish.fish];
                 collectCount++;
                 fishes.Remove(hookedFish);
+                hookedFish.isRemoved = true;
                 hookedFish = null;
                 Sfx(SOUND_FISH_CAUGHT);
             }

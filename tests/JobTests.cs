@@ -116,7 +116,7 @@ namespace Meldator.NeoRetroBox.Hookshot.Tests {
 
         [Fact]
         public void FishThatSwimOffAreLostAndTheTenthEndsTheGame() {
-            var p = new Player(1).StartGame();
+            var p = new Player(4).StartGame();
             p.Tick(60, jx: -1, jy: 1);
             for (int lost = 1; lost < 10; lost++) {
                 int ticks = 0;

@@ -119,7 +119,7 @@ namespace Meldator.NeoRetroBox.Hookshot.Tests {
         /// <summary>
         /// Whether the hook's box meets the kelp whose top tile is drawn at (x, y).
         /// </summary>
-        bool InKelp(int x, int y) {
+        public bool InKelp(int x, int y) {
             return Sprites(37).Any(k => x > k.x - 4 && x < k.x + 12 && y > k.y - 4);
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 using Xunit;
@@ -90,6 +91,60 @@ namespace Meldator.NeoRetroBox.Hookshot.Tests {
             p.Tick();
             Assert.Empty(p.Sprites(62));
             Assert.NotEmpty(p.Sprites(Player.ENEMIES));
+        }
+
+        [Fact]
+        public void ACaughtFishIsNeverTakenOrCountedLost() {
+            var p = new Player(3).StartGame();
+            p.PlayUntil(() => p.calls.Contains("Track levelUp gameLevel=2"));
+            // Without shots the enemies of levels 2 and 3 are free to take fish. The hurt face may
+            // only start from an escape, from kelp, from losing the fish on the hook (even one
+            // hooked in the same tick), or stay on from the level before.
+            for (int i = 0; !p.calls.Contains("Track levelUp gameLevel=4") && !p.calls.Contains("Track lose"); i++) {
+                Assert.True(i < 40000);
+                bool hurt = p.Sprites(42).Count > 0;
+                bool cause = p.Sprites(43).Count == 0 || p.HookedFish != null || p.InKelp(p.Hook.x, p.Hook.y);
+                int escapes = p.calls.Count(c => c == "Sfx 12");
+                p.PlayTick(false);
+                if (!hurt && p.Sprites(42).Count > 0) {
+                    cause |= p.HookedFish != null || p.calls.Count(c => c == "Sfx 12") > escapes;
+                    Assert.True(cause, $"hurt with no cause after {i} ticks");
+                }
+            }
+        }
+
+        /// <summary>
+        /// The sprites drawn now that have none drawn within 3 px of them the tick before.
+        /// </summary>
+        static List<(int id, int x, int y)> Entering(List<(int id, int x, int y)> before, List<(int id, int x, int y)> now) {
+            return now.Where(s => !before.Any(b => Math.Abs(b.x - s.x) <= 3 && Math.Abs(b.y - s.y) <= 3)).ToList();
+        }
+
+        [Fact]
+        public void ANewFishIsFirstDrawnOffTheScreenOnEitherSide() {
+            var p = new Player(1).StartGame();
+            var sides = new HashSet<int>();
+            var before = p.Sprites(Player.FISH);
+            for (int i = 0; !p.calls.Contains("Track levelUp gameLevel=2"); i++) {
+                Assert.True(i < 20000);
+                p.PlayTick(false);
+                var now = p.Sprites(Player.FISH);
+                foreach (var f in Entering(before, now).Where(f => f != p.HookedFish)) {
+                    Assert.True(f.x <= -14 || f.x >= 142, $"a fish first drawn at x {f.x}");
+                    sides.Add(Math.Sign(f.x));
+                }
+                before = now;
+            }
+            Assert.Equal(2, sides.Count);
+        }
+
+        [Fact]
+        public void ANewEnemyEntersFromASideNotTheCentre() {
+            var p = new Player(1).StartGame();
+            p.PlayUntil(() => p.calls.Contains("Track levelUp gameLevel=2"));
+            p.PlayUntil(() => p.Sprites(Player.ENEMIES).Count > 0, shoot: false);
+            var enemy = p.Sprites(Player.ENEMIES).Single();
+            Assert.True(enemy.x <= -20 || enemy.x >= 132, $"an enemy first drawn at x {enemy.x}");
         }
     }
 }
