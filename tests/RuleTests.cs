@@ -113,13 +113,6 @@ namespace Meldator.NeoRetroBox.Hookshot.Tests {
             }
         }
 
-        /// <summary>
-        /// The sprites drawn now that have none drawn within 3 px of them the tick before.
-        /// </summary>
-        static List<(int id, int x, int y)> Entering(List<(int id, int x, int y)> before, List<(int id, int x, int y)> now) {
-            return now.Where(s => !before.Any(b => Math.Abs(b.x - s.x) <= 3 && Math.Abs(b.y - s.y) <= 3)).ToList();
-        }
-
         [Fact]
         public void ANewFishIsFirstDrawnOffTheScreenOnEitherSide() {
             var p = new Player(1).StartGame();
@@ -129,7 +122,9 @@ namespace Meldator.NeoRetroBox.Hookshot.Tests {
                 Assert.True(i < 20000);
                 p.PlayTick(false);
                 var now = p.Sprites(Player.FISH);
-                foreach (var f in Entering(before, now).Where(f => f != p.HookedFish)) {
+                // A fish with none drawn within 3 px of it the tick before, and not just hooked.
+                foreach (var f in now.Where(f => !before.Any(b => Math.Abs(b.x - f.x) <= 3 && Math.Abs(b.y - f.y) <= 3)
+                        && f != p.HookedFish)) {
                     Assert.True(f.x <= -14 || f.x >= 142, $"a fish first drawn at x {f.x}");
                     sides.Add(Math.Sign(f.x));
                 }
