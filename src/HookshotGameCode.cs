@@ -1565,7 +1565,7 @@ namespace Meldator.NeoRetroBox.Hookshot {
                     e.xMoveDir = MoveTowardsTargetAxis(e.x, e.target.x);
                     e.yMoveDir = MoveTowardsTargetAxis(e.y, e.target.y);
 
-                    if (e.target != null && !e.target.isRemoved && BoxOverlap(e.x - e.grabWidth / 2, e.y - e.grabHeight / 2, e.grabWidth, e.grabHeight, e.target.x, e.target.y, TILE_WIDTH, TILE_HEIGHT)) {
+                    if (e.target != null && !e.target.isRemoved && !e.target.isGrabbed && BoxOverlap(e.x - e.grabWidth / 2, e.y - e.grabHeight / 2, e.grabWidth, e.grabHeight, e.target.x, e.target.y, TILE_WIDTH, TILE_HEIGHT)) {
                         EnemyGrabFish(e, e.target);
                     }                    
 

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -168,6 +169,19 @@ namespace Meldator.NeoRetroBox.Hookshot.Tests {
                 }
                 p.PlayTick(false);
                 Assert.Equal(lost + 1, p.Lost);
+            }
+
+            // From level 4 two enemies hunt at once; a fish that one carries is not taken by the
+            // other too, so each fish counted as lost is one that leaves the screen.
+            p = new Player(3).StartGame();
+            p.PlayUntil(() => p.calls.Contains("Track levelUp gameLevel=4"));
+            p.PlayUntil(() => p.Sprites(43).Count > 0);
+            for (int i = 0; i < 400; i++) {
+                var before = p.Sprites(Player.FISH);
+                int lost = p.Lost;
+                p.PlayTick(false);
+                var after = p.Sprites(Player.FISH);
+                Assert.InRange(p.Lost - lost, 0, before.Count(f => !after.Any(g => g.id == f.id && Math.Abs(g.x - f.x) <= 1 && Math.Abs(g.y - f.y) <= 2)));
             }
         }
 
