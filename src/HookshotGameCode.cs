@@ -424,7 +424,7 @@ namespace Meldator.NeoRetroBox.Hookshot {
         Vector2Int hookPosition = new Vector2Int();
 
         int xMoveAccumulator;
-        private const int MAX_X_MOVE_ACCUMLATION = 4;
+        private const int MAX_X_MOVE_ACCUMULATION = 4;
         int hookVerticalMoveDir;
         bool hookFaceFlipX;
         private const int HOOK_HURT_DURATION = 10;
@@ -688,7 +688,7 @@ namespace Meldator.NeoRetroBox.Hookshot {
                 }
             }
 
-            xMoveAccumulator = Mathf.Clamp(xMoveAccumulator, -MAX_X_MOVE_ACCUMLATION, MAX_X_MOVE_ACCUMLATION);
+            xMoveAccumulator = Mathf.Clamp(xMoveAccumulator, -MAX_X_MOVE_ACCUMULATION, MAX_X_MOVE_ACCUMULATION);
             #endregion
 
 
@@ -1071,7 +1071,7 @@ namespace Meldator.NeoRetroBox.Hookshot {
 
         private void PrintCenteredCustomFont(string text, int y, int color) {
             Print(text,
-                                    Mathf.RoundToInt((gameContent.resolutionHeight - (text.Length * 8)) / 2f), y, color, (int)FontId.Hookshot);
+                                    Mathf.RoundToInt((gameContent.resolutionWidth - (text.Length * 8)) / 2f), y, color, (int)FontId.Hookshot);
         }
 
         private void DrawGameAsBackground() {
@@ -1674,7 +1674,7 @@ namespace Meldator.NeoRetroBox.Hookshot {
             // above y 18. For example, hook y 17 puts the fish at 11, under MAP_EDGE_TOP 12. This
             // runs after UpdateFishes, so it tests this tick's position.
             if (hookedFish.y < MAP_EDGE_TOP) {
-                score += fishPoints[hookedFish.fish];
+                score += fishPoints[hookedFish.fishType];
                 collectCount++;
                 fishes.Remove(hookedFish);
                 hookedFish.isRemoved = true;
@@ -1734,7 +1734,7 @@ namespace Meldator.NeoRetroBox.Hookshot {
                     throw new NotImplementedException();
             }
 
-            fish.fish = fishType;
+            fish.fishType = fishType;
             // Every FishType a level uses needs entries in fishMoveIntervals and fishPoints, or
             // the lookup throws KeyNotFoundException. MidCow and Eel have neither entry and reach
             // the throwing default case above.
@@ -1787,7 +1787,7 @@ namespace Meldator.NeoRetroBox.Hookshot {
             Eel
         }
         private abstract class Fish {
-            public FishType fish;
+            public FishType fishType;
 
             public int x;
             public int baseY;
