@@ -1023,8 +1023,8 @@ namespace Meldator.NeoRetroBox.Hookshot {
         }
 
         private void DrawBootup() {
-            Cls(0);
-            Print("REZ\nBOX", 52, 56, 3, 1);
+            Cls((int)ColorId.Black);
+            Print("REZ\nBOX", 52, 56, (int)ColorId.White, (int)FontId.Hookshot);
         }
 
         const int TITLE_CAMERA_Y_OFFSET = -90;
@@ -1195,7 +1195,7 @@ namespace Meldator.NeoRetroBox.Hookshot {
             // the tiles alternate correctly there too.
             for (int i = -1; i <= currentLevel.width; i++) {
                 int sprite = ((i + 2) % 2) == 0 ? S_WATERSURFACE_1 : S_WATERSURFACE_2;
-                Spr(sprite, waterSurfaceX + i * 8, 8);
+                Spr(sprite, waterSurfaceX + i * TILE_WIDTH, 8);
             }
         }
         #endregion
@@ -1221,7 +1221,7 @@ namespace Meldator.NeoRetroBox.Hookshot {
             int levelPixelWidth = levelWidth * 8;
             // The right edge is one tile in from the level's pixel width: 16 tiles give 128 - 8 =
             // 120.
-            mapEdgeRight = levelPixelWidth - 8;
+            mapEdgeRight = levelPixelWidth - TILE_WIDTH;
 
 
             fishOffscreenMinX = -24;
@@ -1323,9 +1323,9 @@ namespace Meldator.NeoRetroBox.Hookshot {
             bool fromRightSide = UnityEngine.Random.value > .5f;
             // On a 16-tile map a fish enters at x 144 heading left, or at x -16 heading right. It
             // escapes after passing -24 or 152, so a fish from either side crosses 168 px.
-            int x = fromRightSide ? (currentLevel.width + 2) * 8 : -2 * 8;
+            int x = fromRightSide ? (currentLevel.width + 2) * TILE_WIDTH : -2 * TILE_WIDTH;
             // The maximum is excluded, so y ranges from 32 to 111 on a 16-tile map.
-            int y = UnityEngine.Random.Range(4 * 8, (currentLevel.height - 2) * 8);
+            int y = UnityEngine.Random.Range(4 * TILE_HEIGHT, (currentLevel.height - 2) * TILE_HEIGHT);
             int xMoveDir = fromRightSide ? -1 : 1;
 
             var fish = CreateFish(fishType);
@@ -1341,8 +1341,8 @@ namespace Meldator.NeoRetroBox.Hookshot {
             EnemyType enemyType = currentLevel.enemyTypes.GetRandom();
 
             bool fromRightSide = UnityEngine.Random.value > .5f;
-            int x = fromRightSide ? (currentLevel.width + 2) * 8 : -2 * 8;
-            int y = UnityEngine.Random.Range(6 * 8, (currentLevel.height - 2) * 8);
+            int x = fromRightSide ? (currentLevel.width + 2) * TILE_WIDTH : -2 * TILE_WIDTH;
+            int y = UnityEngine.Random.Range(6 * TILE_HEIGHT, (currentLevel.height - 2) * TILE_HEIGHT);
             int xMoveDir = fromRightSide ? -1 : 1;
             int yMoveDir = UnityEngine.Random.value > .5f ? -1 : 1;
 
@@ -1357,7 +1357,7 @@ namespace Meldator.NeoRetroBox.Hookshot {
 
         private void AddCloud(bool is3Wide) {
             clouds.Add(new Cloud {
-                x = UnityEngine.Random.Range(-3 * 8, (currentLevel.width) * 8 + CLOUD_X_MAX),
+                x = UnityEngine.Random.Range(-3 * TILE_WIDTH, (currentLevel.width) * TILE_WIDTH + CLOUD_X_MAX),
                 moveInterval= UnityEngine.Random.Range(10, 20),
                 is3Wide = is3Wide
             });
@@ -1422,7 +1422,7 @@ namespace Meldator.NeoRetroBox.Hookshot {
             BatchCollectAndExecuteSpr(S_SEAWEED_TOP);
             foreach (var s in seaweeds) {
                 for (int iy = 0; iy < s.height; iy++) {
-                    int y = s.y - iy * 8;
+                    int y = s.y - iy * TILE_HEIGHT;
                     int sprite = GetSeaweedSpriteId(iy, s.height);
                     Spr(sprite, s.x, y, s.flip, false);
                 }
@@ -1451,7 +1451,7 @@ namespace Meldator.NeoRetroBox.Hookshot {
                 // (animationOffset + frame) % 120 is split into four 30-tick phases, giving
                 // offsets -1, 0, +1 and 0. For example, offset 45 at frame 20 gives 65 / 30, which
                 // is phase 2, so yOffset is +1. Phase 3 falls to the default case.
-                int yOffsetState = Mathf.FloorToInt((f.animationOffset + frame) % FISH_Y_OFFSET_INTERVAL / 30f);
+                int yOffsetState = Mathf.FloorToInt((f.animationOffset + frame) % FISH_Y_OFFSET_INTERVAL / (float) FISH_Y_OFFSET_PERIOD);
                 switch (yOffsetState) {
                     case 0:
                         f.yOffset = -1;
@@ -1543,7 +1543,7 @@ namespace Meldator.NeoRetroBox.Hookshot {
                         e.xMoveDir = UnityEngine.Random.value > 0.5f ? 1 : -1;
                     }
 
-                    if(frame % 5 == 0) {
+                    if(frame % ENEMY_BUBBLE_MOVE_INTERVAL == 0) {
                         e.x += e.xMoveDir;
                         e.y += e.yMoveDir;
                     }
@@ -1895,7 +1895,7 @@ namespace Meldator.NeoRetroBox.Hookshot {
 
             public int animationOffset;
             public int animationFrame;
-            public int animationPeriod = 8;
+            public int animationPeriod = ENEMY_ANIMATION_PERIOD;
             public int bubbleOffsetX;
             public int bubbleOffsetY;
 
