@@ -1215,10 +1215,7 @@ namespace Meldator.NeoRetroBox.Hookshot {
 
             hookedFish = null;
 
-            int levelWidth = currentLevel.width;
-            int levelHeight = currentLevel.height;
-
-            int levelPixelWidth = levelWidth * 8;
+            int levelPixelWidth = currentLevel.width * TILE_WIDTH;
             // The right edge is one tile in from the level's pixel width: 16 tiles give 128 - 8 =
             // 120.
             mapEdgeRight = levelPixelWidth - TILE_WIDTH;
