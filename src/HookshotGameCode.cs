@@ -1037,7 +1037,7 @@ namespace Meldator.NeoRetroBox.Hookshot {
             DrawGameAsBackground();
             Camera();
 
-            SSpr(0, gameContent.resolutionHeight / 2 - 16, 0, S_SMALLFISH_CLOWN, 128, 16);
+            SSpr(0, gameContent.resolutionHeight / 2 - 16, 0, 64, 128, 16);
 
             if (frame30 < 20) {
                 PrintCenteredCustomFont("SHOOT TO START", gameContent.resolutionHeight / 2 + 8, (int)ColorId.White);
@@ -1057,7 +1057,7 @@ namespace Meldator.NeoRetroBox.Hookshot {
             DrawGameAsBackground();
             Camera();
 
-            SSpr(0, gameContent.resolutionHeight / 2 - 16 - 60 * t * t, 0, S_SMALLFISH_CLOWN, 128, 16);
+            SSpr(0, gameContent.resolutionHeight / 2 - 16 - 60 * t * t, 0, 64, 128, 16);
 
 
             DrawCursor();
@@ -1082,7 +1082,7 @@ namespace Meldator.NeoRetroBox.Hookshot {
         }
 
         private void FakeMap() {
-            SSpr(0, 0, 0, S_EEL1_BASE, 128, 128);
+            SSpr(0, 0, 0, 80, 128, 128);
         }
 
         private void DrawGame() {
