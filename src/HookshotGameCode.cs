@@ -1939,7 +1939,6 @@ namespace Meldator.NeoRetroBox.Hookshot {
                 drawSprite.DrawSprite(sprite, x - 8, y - 4, 2, 1, faceLeft, false);
 
                 if (isBubbled) {
-                    sprite = S_ROBOTRAP_IDLE_1;
                     drawSprite.DrawSprite(S_BUBBLE_BIG, x - 8, y - 8, 2, 2, false, false);
                 }
             }
@@ -1974,7 +1973,6 @@ namespace Meldator.NeoRetroBox.Hookshot {
                 drawSprite.DrawSprite(jawSprite, xOffset, y, 1, 1, faceRight, false);
 
                 if (isBubbled) {
-                    jawSprite = S_CYBERCHOMP_JAW_1;
                     drawSprite.DrawSprite(S_BUBBLE_BIG, x - 8, y - 8, 2, 2, false, false);
                 }
             }
